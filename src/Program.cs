@@ -308,7 +308,7 @@ namespace ZalroTra
                 text = text.Replace("Т!ш", "Тош");
                 text = text.Replace("Ш!к!р", "Шукур");
                 text = text.Replace("Чо!", "Чон");
-                text = text.Replace("", "Билимдуулор");
+                text = text.Replace("Билимд!!л!р", "Билимдуулор");
                 text = text.Replace("\u001A", " ");
 
                 return text;
