@@ -16,7 +16,7 @@ namespace ZalroTra.Tests
 
         public StandIns()
         {
-            stubs = Process.Start(new ProcessStartInfo("dotnet", new[] { Built("stubs", "stubs.dll"), Database }) { RedirectStandardOutput = true });
+            stubs = Process.Start(new ProcessStartInfo("dotnet", new[] { Built("stubs", "stubs.dll"), Database }));
             var until = DateTime.Now.AddSeconds(30);
             foreach (int port in new[] { 1433, 8080 })
             {
