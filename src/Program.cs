@@ -53,7 +53,12 @@ namespace ZalroTra
             Console.Write("Очистить базу (y|n): ");
             if (Console.ReadLine() == "y")
             {
-                sqlWorker.ClearTables(level < 4);
+                if (!sqlWorker.ClearTables(level < 4))
+                {
+                    Console.WriteLine("Не удалось очистить таблицы!");
+                    Console.ReadLine();
+                    return;
+                }
                 if (level < 4)
                     sqlWorker.InsertAteChild(4948, "Кыргызстан", 0, "0", 0);
             }

@@ -160,9 +160,9 @@ namespace ZalroTra
         /// <summary>
         /// The default true empties the three address tables. False empties only Street2. TRUNCATE
         /// also restarts Feature's IDENTITY at 1. The command is not enlisted in a transaction, so
-        /// call this before BeginTransaction.
+        /// call this before BeginTransaction. Returns false and logs the message if it fails.
         /// </summary>
-        public void ClearTables(bool address = true)
+        public bool ClearTables(bool address = true)
         {
             string script;
             if (address)
@@ -184,10 +184,12 @@ namespace ZalroTra
                     cmd.CommandTimeout = 300;
                     cmd.ExecuteNonQuery();
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Произошла ошибка в запросе! " + ex.Message);
+                return false;
             }
         }
 

@@ -164,5 +164,23 @@ namespace ZalroTra.Tests
             Assert.Contains("Работа завершена!", output);
             Assert.Equal(new object[] { 4948L, 5002L, 5102L }, Rows("SELECT Id FROM AteChildren ORDER BY Id").Select(r => r[0]));
         }
+
+        [Fact]
+        public void AnswerYes_WhenTheTablesCannotBeEmptied_StopsBeforeLoading()
+        {
+            Run("2\ny\n5002\n");
+            // A table of another program's that refers to a street keeps Street from being emptied.
+            Rows("CREATE TABLE StreetNote (StreetId INTEGER REFERENCES Street(Id)); INSERT INTO StreetNote VALUES (7003)");
+            try
+            {
+                string output = Run("1\ny\n5001\n");
+                Assert.Contains("Не удалось очистить таблицы!", output);
+                Assert.Equal(new object[] { 4948L, 5002L, 5102L }, Rows("SELECT Id FROM AteChildren ORDER BY Id").Select(r => r[0]));
+            }
+            finally
+            {
+                Rows("DROP TABLE StreetNote");
+            }
+        }
     }
 }
