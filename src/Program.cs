@@ -546,15 +546,17 @@ namespace ZalroTra
         private static string ConvertGeometry3857To4326(string geometry)
         {
             var rx = Regex.Matches(geometry, @"([\d\.]+) ([\d\.]+)", RegexOptions.Multiline);
-            foreach (Match match in rx)
+            // Each pair is replaced where it stands, from the last back, so no other number that
+            // holds the same digits is touched.
+            foreach (Match match in rx.Reverse())
             {
                 var x3857 = match.Groups[1].Value;
                 var y3857 = match.Groups[2].Value;
 
                 var x4326 = ConvertX3857To4326(x3857);
                 var y4326 = ConvertY3857To4326(y3857);
-                geometry = geometry.Replace(x3857, x4326.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                geometry = geometry.Replace(y3857, y4326.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                geometry = geometry.Remove(match.Groups[2].Index, y3857.Length).Insert(match.Groups[2].Index, y4326.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                geometry = geometry.Remove(match.Groups[1].Index, x3857.Length).Insert(match.Groups[1].Index, x4326.ToString(CultureInfo.InvariantCulture.NumberFormat));
             }
             return geometry;
         }

@@ -105,21 +105,32 @@ namespace ZalroTra.Tests
                 Rows("SELECT Id, StreetId, Name, Expired, AteId FROM Street ORDER BY Id").Select(r => string.Join(" ", r)));
         }
 
+        static double Longitude(double x3857) => x3857 * 180 / 20037508.34;
+
+        static double Latitude(double y3857) => Math.Atan(Math.Exp(y3857 * Math.PI / 20037508.34)) * 360 / Math.PI - 90;
+
         [Fact]
         public void Level3_StoresAddressesConvertedTo4326()
         {
-            Run("3\ny\n5001\n");
+            Run("3\ny\n5001,5002\n");
             var rows = Rows("SELECT FeatureId, Latitude, Longitude, Geometry, BoundingBoxMinX, BoundingBoxMaxY, BoundingBoxCrs, BoundingBoxSrs FROM Feature ORDER BY Id");
-            Assert.Equal(new object[] { "11", "12" }, rows.Select(r => r[0]));
+            Assert.Equal(new object[] { "11", "12", "13" }, rows.Select(r => r[0]));
             // The stand-in's address 11 is POINT (8284012.5 5240034.25) in EPSG:3857.
-            double longitude = 8284012.5 * 180 / 20037508.34;
-            double latitude = Math.Atan(Math.Exp(5240034.25 * Math.PI / 20037508.34)) * 360 / Math.PI - 90;
+            double longitude = Longitude(8284012.5);
+            double latitude = Latitude(5240034.25);
             var point = Regex.Match((string)rows[0][3], @"^POINT \((\S+) (\S+)\)$");
             double[] expected = { latitude, longitude, longitude, latitude, longitude, latitude };
             var stored = new[] { rows[0][1], rows[0][2], point.Groups[1].Value, point.Groups[2].Value, rows[0][4], rows[0][5] };
             for (int i = 0; i < expected.Length; i++)
                 Assert.Equal(expected[i], Convert.ToDouble(stored[i], CultureInfo.InvariantCulture), 1e-7);
             Assert.Equal("EPSG:3857 EPSG:4326", $"{rows[0][6]} {rows[0][7]}");
+
+            // Parcel 13 has corners at 8286100 and 8286100.5: each number is converted on its own.
+            double[] corners = { 8286100, 5241200, 8286180.5, 5241200, 8286180.5, 5241260.5, 8286100.5, 5241260.5, 8286100, 5241200 };
+            var polygon = Regex.Matches((string)rows[2][3], @"[\d.]+").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(corners.Length, polygon.Length);
+            for (int i = 0; i < corners.Length; i++)
+                Assert.Equal(i % 2 == 0 ? Longitude(corners[i]) : Latitude(corners[i]), polygon[i], 1e-7);
         }
 
         [Fact]
