@@ -345,7 +345,7 @@ namespace ZalroTra
 
             ateChildren.self = child;
 
-            foreach (var item in ateChildren.child)
+            foreach (var item in ateChildren.child ?? new List<Child>())
             {
                 var ate = getAteChildren(path, item);
                 if (ate != null)
