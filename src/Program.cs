@@ -151,9 +151,6 @@ namespace ZalroTra
             {
                 int i = oblasts.IndexOf(city) + 1;
 
-                city_id = city.id;
-                string title = city.value;
-
                 var list = getListAteChildren(getAteChildren(url1, city));
 
                 foreach (var item in list)
@@ -206,15 +203,6 @@ namespace ZalroTra
                                     {
                                         if (layer != null && layer.Feature != null && layer.Feature.Count > 0)
                                         {
-                                            List<BoundingBox> x1y1 = new List<BoundingBox>();
-
-                                            foreach (var feature1 in layer.Feature)
-                                            {
-                                                x1y1.Add(feature1.BoundingBox);
-                                            }
-
-
-
                                             foreach (var feature in layer.Feature)
                                             {
                                                 if (j > 0 && j % 100 == 0)
@@ -380,7 +368,7 @@ namespace ZalroTra
                     File.AppendAllText("log/work.txt", $" crashed!");
                     Environment.Exit(0);
                 }
-                return get2(uriString, method, queryString, contentType, count = count + 1);
+                return get2(uriString, method, queryString, contentType, count + 1);
             }
         }
 
@@ -441,7 +429,7 @@ namespace ZalroTra
                     File.AppendAllText("log/work.txt", $" crashed!");
                     Environment.Exit(0);
                 }
-                return get(uriString, method, queryString, contentType, count = count + 1);
+                return get(uriString, method, queryString, contentType, count + 1);
             }
         }
 
@@ -513,7 +501,6 @@ namespace ZalroTra
 
                                 if (item is LineString lineString)
                                 {
-                                    int num = lineString.NumPoints;
                                     for (int i = 0; i < lineString.NumPoints; i++)
                                     {
                                         cords.Add(new Coordinate(lineString.GetPointN(i).X, lineString.GetPointN(i).Y));
