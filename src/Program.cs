@@ -21,10 +21,10 @@ namespace ZalroTra
     {
         static void Main(string[] args)
         {
-            string url1 = "http://www.solvolia.kg/Map/ateChildren";
-            string url2 = "http://www.solvolia.kg/Map/searchStreets";
-            string url3 = "http://www.solvolia.kg/Map/SearchAddressesWMS";
-            string url4 = "http://map.solvolia.kg/qgis/qgis_mapserv.fcgi.exe";
+            string ateChildrenUrl = "http://www.solvolia.kg/Map/ateChildren";
+            string searchStreetsUrl = "http://www.solvolia.kg/Map/searchStreets";
+            string searchAddressesUrl = "http://www.solvolia.kg/Map/SearchAddressesWMS";
+            string qgisServerUrl = "http://map.solvolia.kg/qgis/qgis_mapserv.fcgi.exe";
 
             Console.WriteLine("Уровни: ");
             Console.WriteLine("1: Районы");
@@ -69,10 +69,10 @@ namespace ZalroTra
             {
                 int l = 0;
                 Console.Write("Скачать заново? (y|n): ");
-                bool isParse = Console.ReadLine() == "y";
-                if (isParse)
+                bool downloadAgain = Console.ReadLine() == "y";
+                if (downloadAgain)
                 {
-                    response = get2(url4, "GET", @"map=C:/OSGeo4W64/projects/ГИСАР/ГИСАР.qgz&SERVICE=WMS&VERSION=1.3.0&REQUEST=GetFeatureInfo&EXCEPTIONS=INIMAGE&INFO_FORMAT=text/xml&CRS=EPSG:4326&WITH_GEOMETRY=true&WITH_MAPTIP=true&QUERY_LAYERS=Улицы&FILTER=:&FEATURE_COUNT=10000000");
+                    response = getFromMapServer(qgisServerUrl, "GET", @"map=C:/OSGeo4W64/projects/ГИСАР/ГИСАР.qgz&SERVICE=WMS&VERSION=1.3.0&REQUEST=GetFeatureInfo&EXCEPTIONS=INIMAGE&INFO_FORMAT=text/xml&CRS=EPSG:4326&WITH_GEOMETRY=true&WITH_MAPTIP=true&QUERY_LAYERS=Улицы&FILTER=:&FEATURE_COUNT=10000000");
                     File.WriteAllText("data/streets2.xml", response);
                 }
                 else if (File.Exists("data/streets2.xml"))
@@ -133,7 +133,7 @@ namespace ZalroTra
                 return;
             }
 
-            response = get(url1, "POST", "ate_id=4948");
+            response = get(ateChildrenUrl, "POST", "ate_id=4948");
             var ateChildren = JsonConvert.DeserializeObject<AteChildren>(response);
 
             Console.WriteLine("Список областей: ");
@@ -151,7 +151,7 @@ namespace ZalroTra
             {
                 int i = oblasts.IndexOf(city) + 1;
 
-                var list = getListAteChildren(getAteChildren(url1, city));
+                var list = getListAteChildren(getAteChildren(ateChildrenUrl, city));
 
                 foreach (var item in list)
                 {
@@ -166,7 +166,7 @@ namespace ZalroTra
                         Console.WriteLine(message);
                         continue;
                     }
-                    response = get(url2, "POST", "ate_id=" + item.self.id);
+                    response = get(searchStreetsUrl, "POST", "ate_id=" + item.self.id);
 
                     var streets = JsonConvert.DeserializeObject<List<StreetItem>>(response);
                     if (streets != null && streets.Count > 0)
@@ -192,7 +192,7 @@ namespace ZalroTra
                                     continue;
                                 
                                
-                                response = get(url3, "GET", @"streetId="+street.streetId+"&building=дома&flat=квартиры&uchNum=участка", "text/xml; charset=UTF-8");
+                                response = get(searchAddressesUrl, "GET", @"streetId="+street.streetId+"&building=дома&flat=квартиры&uchNum=участка", "text/xml; charset=UTF-8");
                                 response = correctText(response, true);
 
                                 XmlSerializer serializer = new XmlSerializer(typeof(GetFeatureInfoResponse));
@@ -343,7 +343,7 @@ namespace ZalroTra
             return ateChildren;
         }
 
-        private static string get2(string uriString, string method = "GET", string queryString = null, string contentType= "application/x-www-form-urlencoded; charset=UTF-8", int count = 1)
+        private static string getFromMapServer(string uriString, string method = "GET", string queryString = null, string contentType= "application/x-www-form-urlencoded; charset=UTF-8", int count = 1)
         {
             try
             {
@@ -368,7 +368,7 @@ namespace ZalroTra
                     File.AppendAllText("log/work.txt", $" crashed!");
                     Environment.Exit(0);
                 }
-                return get2(uriString, method, queryString, contentType, count + 1);
+                return getFromMapServer(uriString, method, queryString, contentType, count + 1);
             }
         }
 
@@ -532,10 +532,10 @@ namespace ZalroTra
 
         private static string ConvertGeometry3857To4326(string geometry)
         {
-            var rx = Regex.Matches(geometry, @"([\d\.]+) ([\d\.]+)", RegexOptions.Multiline);
+            var matches = Regex.Matches(geometry, @"([\d\.]+) ([\d\.]+)", RegexOptions.Multiline);
             // Each pair is replaced where it stands, from the last back, so no other number that
             // holds the same digits is touched.
-            foreach (Match match in rx.Reverse())
+            foreach (Match match in matches.Reverse())
             {
                 var x3857 = match.Groups[1].Value;
                 var y3857 = match.Groups[2].Value;
